@@ -1,0 +1,31 @@
+using Veldatec.Nfse.Domain.Enums;
+
+namespace Veldatec.Nfse.Application.DTOs;
+
+/// <summary>
+/// Holds Documento alongside DocumentoFormatado; all contact and address fields are nullable.
+/// </summary>
+public sealed record ClienteDto(
+    Guid Id,
+    TipoPessoa TipoPessoa,
+    string Documento,
+    string DocumentoFormatado,
+    string Nome,
+    string? NomeFantasia,
+    string? InscricaoMunicipal,
+    string? Email,
+    string? Telefone,
+    string? Logradouro,
+    string? Numero,
+    string? Complemento,
+    string? Bairro,
+    string? Municipio,
+    string? Uf,
+    string? CodigoMunicipioIbge,
+    string? Cep,
+    bool Ativo);
+
+/// <summary>
+/// Reativado reports whether saving reactivated the customer.
+/// </summary>
+public sealed record ClienteSalvoDto(ClienteDto Cliente, bool Reativado);

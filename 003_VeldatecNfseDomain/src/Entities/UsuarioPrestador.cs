@@ -1,0 +1,3 @@
+namespace Veldatec.Nfse.Domain.Entities;
+
+// Ver Usuario.cs — UsuarioPrestador definido lá.

@@ -1,0 +1,91 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Veldatec.Nfse.Domain.Entities;
+
+namespace Veldatec.Nfse.Infrastructure.Persistence.Configurations;
+
+public class PrestadorConfigConfiguration : IEntityTypeConfiguration<PrestadorConfig>
+{
+    public void Configure(EntityTypeBuilder<PrestadorConfig> builder)
+    {
+        // Maps the provider configuration to one row of prestador_config; the owned Endereco is
+        // stored in the same row under the explicit snake_case column names below.
+        builder.ToTable("prestador_config");
+        builder.HasKey(x => x.Id);
+        builder.Property(x => x.Cnpj).HasMaxLength(14).IsRequired();
+        builder.Property(x => x.InscricaoMunicipal).HasMaxLength(30).IsRequired();
+        builder.Property(x => x.RazaoSocial).HasMaxLength(200).IsRequired();
+        builder.Property(x => x.Telefone).HasMaxLength(30);
+        builder.Property(x => x.Email).HasMaxLength(160);
+        builder.Property(x => x.RegimeApuracaoSn).HasMaxLength(200).IsRequired();
+        builder.Property(x => x.SerieDps).HasMaxLength(5).IsRequired();
+        // The environment enum is stored as its integer value, so reordering or renumbering its
+        // members changes the meaning of rows already saved.
+        builder.Property(x => x.Ambiente).HasConversion<int>();
+        builder.Property(x => x.CaminhoCertificado).HasMaxLength(500);
+        builder.Property(x => x.CertificadoNomeArquivo).HasMaxLength(260);
+        builder.Property(x => x.SenhaCertificadoProtegida).HasMaxLength(1000);
+        builder.Property(x => x.CertificadoSubject).HasMaxLength(500);
+        // Address columns are required here, so saving a provider whose Endereco has a null
+        // Logradouro, Numero, Bairro, Municipio, Uf, IBGE code or Cep fails at the database.
+        builder.OwnsOne(x => x.Endereco, e =>
+        {
+            e.Property(p => p.Logradouro).HasColumnName("logradouro").HasMaxLength(200).IsRequired();
+            e.Property(p => p.Numero).HasColumnName("numero").HasMaxLength(20).IsRequired();
+            e.Property(p => p.Complemento).HasColumnName("complemento").HasMaxLength(80);
+            e.Property(p => p.Bairro).HasColumnName("bairro").HasMaxLength(120).IsRequired();
+            e.Property(p => p.Municipio).HasColumnName("municipio").HasMaxLength(120).IsRequired();
+            e.Property(p => p.Uf).HasColumnName("uf").HasMaxLength(2).IsRequired();
+            e.Property(p => p.CodigoMunicipioIbge).HasColumnName("codigo_municipio_ibge").HasMaxLength(7).IsRequired();
+            e.Property(p => p.Cep).HasColumnName("cep").HasMaxLength(8).IsRequired();
+        });
+    }
+}
+
+public class ServicoCatalogoConfiguration : IEntityTypeConfiguration<ServicoCatalogo>
+{
+    public void Configure(EntityTypeBuilder<ServicoCatalogo> builder)
+    {
+        builder.ToTable("servicos_catalogo");
+        builder.HasKey(x => x.Id);
+        builder.Property(x => x.Codigo).HasMaxLength(20).IsRequired();
+        builder.Property(x => x.CodigoNbs).HasMaxLength(20);
+        builder.Property(x => x.Descricao).HasMaxLength(2000).IsRequired();
+        builder.Property(x => x.DiscriminacaoPadrao).HasMaxLength(2000).IsRequired();
+        builder.Property(x => x.AliquotaIssPadrao).HasPrecision(8, 4);
+        // The unique index rejects a second catalog entry with the same Codigo; the Favorito index
+        // only speeds up filtering.
+        builder.HasIndex(x => x.Codigo).IsUnique();
+        builder.HasIndex(x => x.Favorito);
+    }
+}
+
+public class UsuarioConfiguration : IEntityTypeConfiguration<Usuario>
+{
+    public void Configure(EntityTypeBuilder<Usuario> builder)
+    {
+        builder.ToTable("usuarios");
+        builder.HasKey(x => x.Id);
+        builder.Property(x => x.Nome).HasMaxLength(120).IsRequired();
+        builder.Property(x => x.Login).HasMaxLength(80).IsRequired();
+        builder.Property(x => x.SenhaHash).HasMaxLength(200).IsRequired();
+        // The role is stored as an integer, so the enum values must stay stable.
+        builder.Property(x => x.Papel).HasConversion<int>();
+        builder.Property(x => x.DeveAlterarSenha).IsRequired();
+        // Login is unique, so creating a user with an existing login fails on save.
+        builder.HasIndex(x => x.Login).IsUnique();
+    }
+}
+
+public class UsuarioPrestadorConfiguration : IEntityTypeConfiguration<UsuarioPrestador>
+{
+    public void Configure(EntityTypeBuilder<UsuarioPrestador> builder)
+    {
+        builder.ToTable("usuario_prestadores");
+        builder.HasKey(x => x.Id);
+        // The composite unique index allows each user to be linked to a given provider only once;
+        // the separate PrestadorId index serves lookups by provider alone.
+        builder.HasIndex(x => new { x.UsuarioId, x.PrestadorId }).IsUnique();
+        builder.HasIndex(x => x.PrestadorId);
+    }
+}
