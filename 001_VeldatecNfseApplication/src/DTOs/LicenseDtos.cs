@@ -15,7 +15,7 @@ public sealed record LicensePayload(
     DateOnly EmitidaEm,
     DateOnly ValidaAte,
     string Id,
-    LicensePlano Plano = LicensePlano.Basico,
+    LicensePlano Plano = LicensePlano.Starter,
     int QuantidadeOperadores = 1,
     int QuantidadePrestadores = 2);
 
@@ -35,10 +35,10 @@ public sealed record LicenseStatusDto(
     int QuantidadePrestadores = 0)
 {
     /// <summary>
-    /// A license with a warning still counts as usable, so screens stay enabled during the warning
-    /// period. Any other situation, including enum members added later, reads as not valid.
+    /// A running trial counts as usable, so screens stay enabled during the evaluation period. Any
+    /// other situation, including enum members added later, reads as not valid.
     /// </summary>
-    public bool EstaValida => Situacao is LicenseSituacao.Valida or LicenseSituacao.ValidaComAviso;
+    public bool EstaValida => Situacao is LicenseSituacao.Valida or LicenseSituacao.Trial;
 }
 
 /// <summary>

@@ -85,7 +85,7 @@ public class AuditoriaAppService
         e.Acao switch
         {
             Domain.Enums.AuditoriaAcao.Criado => "Criado",
-            Domain.Enums.AuditoriaAcao.Atualizado => "Alterado",
+            Domain.Enums.AuditoriaAcao.Alterado => "Alterado",
             Domain.Enums.AuditoriaAcao.Excluido => "Excluído",
             _ => e.Acao.ToString(),
         },

@@ -102,7 +102,7 @@ public class AuthAppService
             return AppResult.Fail("A nova senha deve ser diferente da atual.");
 
         // Clearing the flag here is what lets the user out of the forced-change state.
-        usuario.AlterarSenha(_hasher.Hash(request.NovaSenha), deveAlterarNoProximoLogin: false);
+        usuario.AlterarSenha(_hasher.Hash(request.NovaSenha), exigirTrocaNoProximoLogin: false);
         await _uow.SaveChangesAsync(ct);
         return AppResult.Ok();
     }
@@ -167,7 +167,7 @@ public class AuthAppService
         if (!cota.Sucesso)
             return AppResult.Fail<UsuarioDto>(cota.Erro!);
 
-        var usuario = new Usuario(request.Nome, request.Login, _hasher.Hash(request.Senha), request.Papel, ativo: true);
+        var usuario = new Usuario(request.Nome, request.Login, _hasher.Hash(request.Senha), request.Papel);
         await _usuarios.AdicionarAsync(usuario, ct);
         // A null list of providers is treated as empty, so a new user starts with no provider
         // links rather than failing.
@@ -230,7 +230,7 @@ public class AuthAppService
 
             // A password set by an administrator for someone else must be changed at that user's
             // next login. An administrator changing their own password is not forced to.
-            usuario.AlterarSenha(_hasher.Hash(request.NovaSenha), deveAlterarNoProximoLogin: usuario.Id != admin.Id);
+            usuario.AlterarSenha(_hasher.Hash(request.NovaSenha), exigirTrocaNoProximoLogin: usuario.Id != admin.Id);
         }
 
         // Null leaves existing provider links untouched, while an empty list removes all of them.

@@ -107,8 +107,8 @@ public class ClienteAppService
                         request.Telefone,
                         ativo: true);
                     await _uow.SaveChangesAsync(ct);
-                    // JaExistia tells the caller that an existing record was reused, not created.
-                    return Result.Ok(new ClienteSalvoDto(ToDto(existente), JaExistia: true));
+                    // Reativado tells the caller that an existing record was reused, not created.
+                    return Result.Ok(new ClienteSalvoDto(ToDto(existente), Reativado: true));
                 }
 
                 var novo = new Cliente(
@@ -122,7 +122,7 @@ public class ClienteAppService
 
                 await _clientes.AdicionarAsync(novo, ct);
                 await _uow.SaveChangesAsync(ct);
-                return Result.Ok(new ClienteSalvoDto(ToDto(novo), JaExistia: false));
+                return Result.Ok(new ClienteSalvoDto(ToDto(novo), Reativado: false));
             }
 
             var cliente = await _clientes.ObterPorIdAsync(request.Id.Value, ct);
@@ -145,7 +145,7 @@ public class ClienteAppService
                 request.Ativo);
 
             await _uow.SaveChangesAsync(ct);
-            return Result.Ok(new ClienteSalvoDto(ToDto(cliente), JaExistia: false));
+            return Result.Ok(new ClienteSalvoDto(ToDto(cliente), Reativado: false));
         }
         catch (ArgumentException ex)
         {

@@ -42,16 +42,16 @@ public class LicenseAppService
 
         // Only administrators may activate a key. This flag lets the UI offer activation in every
         // status.
-        var podeAtivar = _currentUser.Papel == PapelUsuario.Administrador;
+        var podeAtivar = _currentUser.Papel == PapelUsuario.Admin;
         var chave = _store.ObterChave();
 
         if (!string.IsNullOrWhiteSpace(chave))
         {
-            // A stored key that fails verification gives SemLicenca and does not fall back to the
+            // A stored key that fails verification gives Invalida and does not fall back to the
             // trial.
             if (!_verifier.TentarLer(chave, out var payload, out var erro) || payload is null)
             {
-                return new LicenseStatusDto(LicenseSituacao.SemLicenca, erro ?? "Chave de licença inválida.",
+                return new LicenseStatusDto(LicenseSituacao.Invalida, erro ?? "Chave de licença inválida.",
                     null, null, null, null, podeAtivar, null, 1, 0);
             }
 
@@ -62,7 +62,7 @@ public class LicenseAppService
             // with 0 days left.
             if (payload.ValidaAte < hoje)
             {
-                return new LicenseStatusDto(LicenseSituacao.Vencida,
+                return new LicenseStatusDto(LicenseSituacao.Expirada,
                     $"Licença {planoNome} vencida em {payload.ValidaAte:dd/MM/yyyy}.",
                     payload.Titular, payload.Cnpj, payload.ValidaAte, 0, podeAtivar, planoNome,
                     payload.QuantidadeOperadores, payload.QuantidadePrestadores);
@@ -86,7 +86,7 @@ public class LicenseAppService
     /// <summary>Verifica e grava a chave ativada pelo Administrador.</summary>
     public Result Ativar(AtivarLicenseRequest request)
     {
-        if (_currentUser.Papel != PapelUsuario.Administrador)
+        if (_currentUser.Papel != PapelUsuario.Admin)
         {
             return Result.Fail("Somente o administrador pode ativar a licença.");
         }
@@ -177,7 +177,7 @@ public class LicenseAppService
         // small clock drift.
         if (agora + TimeSpan.FromMinutes(5) < inicio)
         {
-            return new LicenseStatusDto(LicenseSituacao.AvaliacaoEncerrada,
+            return new LicenseStatusDto(LicenseSituacao.TrialExpirado,
                 "A avaliação foi encerrada porque o relógio do Windows foi alterado. Ative uma licença para continuar.",
                 null, null, null, 0, podeAtivar, nomePlano, operadores, prestadores);
         }
@@ -188,7 +188,7 @@ public class LicenseAppService
         var fimData = DateOnly.FromDateTime(fim.UtcDateTime);
         if (agora >= fim)
         {
-            return new LicenseStatusDto(LicenseSituacao.AvaliacaoEncerrada,
+            return new LicenseStatusDto(LicenseSituacao.TrialExpirado,
                 $"A avaliação de {DiasAvaliacao} dias encerrou em {fimData:dd/MM/yyyy}. Ative uma licença Starter ou Business para continuar.",
                 null, null, fimData, 0, podeAtivar, nomePlano, operadores, prestadores);
         }
@@ -197,7 +197,7 @@ public class LicenseAppService
         // 14.2 days left shows 15, and 0.3 days left shows 1. Zero is shown only once the trial
         // has ended.
         var dias = Math.Max(1, (int)Math.Ceiling((fim - agora).TotalDays));
-        return new LicenseStatusDto(LicenseSituacao.Avaliacao,
+        return new LicenseStatusDto(LicenseSituacao.Trial,
             $"Avaliação Starter: restam {dias} dia(s). {DescreverCota(operadores, prestadores)} Depois será necessário obter uma licença.", null, null, fimData, dias, podeAtivar,
             nomePlano, operadores, prestadores);
     }

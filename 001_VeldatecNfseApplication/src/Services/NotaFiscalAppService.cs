@@ -67,7 +67,7 @@ public class NotaFiscalAppService
         if (cliente is null || !cliente.Ativo)
             return Result.Fail<NotaFiscalDto>("Tomador inválido ou inativo.");
 
-        var prestadorResult = await _acesso.ResolverAsync(request.PrestadorId, requerAtivo: true, requerHabilitado: true, ct);
+        var prestadorResult = await _acesso.ResolverAsync(request.PrestadorId, apenasAtivos: true, exigirSelecaoSeVarios: true, ct);
         if (!prestadorResult.Sucesso || prestadorResult.Valor is null)
             return Result.Fail<NotaFiscalDto>(prestadorResult.Erro ?? "Prestador não configurado.");
 
@@ -397,7 +397,7 @@ public class NotaFiscalAppService
         if (justificativa.Length > 255)
             return Result.Fail<NotaFiscalDto>("Justificativa deve ter no máximo 255 caracteres.");
 
-        var prestadorResult = await _acesso.ResolverAsync(nota.PrestadorId, requerAtivo: false, requerHabilitado: false, ct);
+        var prestadorResult = await _acesso.ResolverAsync(nota.PrestadorId, apenasAtivos: false, exigirSelecaoSeVarios: false, ct);
         if (!prestadorResult.Sucesso || prestadorResult.Valor is null)
             return Result.Fail<NotaFiscalDto>(prestadorResult.Erro ?? "Prestador da nota não encontrado.");
 

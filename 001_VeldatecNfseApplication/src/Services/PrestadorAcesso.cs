@@ -108,7 +108,7 @@ public sealed class PrestadorAcesso
 
         // Returning null rather than a list of ids lets callers pass the scope straight to the
         // repository as "no filter".
-        if (usuario.Papel == PapelUsuario.Administrador)
+        if (usuario.Papel == PapelUsuario.Admin)
             return Result.Ok<IReadOnlyList<Guid>?>(null);
 
         // A non-admin with no links gets an empty list, which callers then see as "no company

@@ -293,7 +293,7 @@ public class PrestadorAppService
         // The HashSet removes the current user's id when that user is also an active admin, so
         // each link is requested once.
         var ids = new HashSet<Guid>(admins
-            .Where(x => x.Ativo && x.Papel == Domain.Enums.PapelUsuario.Administrador)
+            .Where(x => x.Ativo && x.Papel == Domain.Enums.PapelUsuario.Admin)
             .Select(x => x.Id));
 
         if (_currentUser.UsuarioId is { } uid)
