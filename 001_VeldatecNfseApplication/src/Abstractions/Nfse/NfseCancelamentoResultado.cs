@@ -7,4 +7,4 @@ public sealed record NfseCancelamentoResultado(
     bool Sucesso,
     string IdentificadorEvento,
     string MensagemErro,
-    bool UsouMock);
+    bool UsouMock = false);

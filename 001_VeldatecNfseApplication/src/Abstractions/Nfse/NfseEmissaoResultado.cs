@@ -10,4 +10,4 @@ public sealed record NfseEmissaoResultado(
     string XmlDpsEnviado,
     byte[] PdfBytes,
     string MensagemErro,
-    bool UsouMock);
+    bool UsouMock = false);
