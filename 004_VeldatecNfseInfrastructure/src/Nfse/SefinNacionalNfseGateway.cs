@@ -315,10 +315,10 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
         var chave = new string((request.ChaveAcessoSubstituida ?? string.Empty).Where(char.IsDigit).ToArray());
         if (chave.Length < 44)
             return new NfseEmissaoResultado(false, null, null, null, null, "Chave da nota substituída inválida.");
-        var motivo = request.MotivoSubstituicao ?? MotivoSubstituicaoNfse.OutrosMotivos;
+        var motivo = request.MotivoSubstituicao ?? MotivoSubstituicaoNfse.Outros;
         // A missing reason defaults to "other", which then requires a trimmed justification of at
         // least 15 characters.
-        if (motivo == MotivoSubstituicaoNfse.OutrosMotivos && (request.JustificativaSubstituicao ?? string.Empty).Trim().Length < 15)
+        if (motivo == MotivoSubstituicaoNfse.Outros && (request.JustificativaSubstituicao ?? string.Empty).Trim().Length < 15)
             return new NfseEmissaoResultado(false, null, null, null, null, "Para o motivo Outros, informe justificativa com pelo menos 15 caracteres.");
 
         using var cert = NFSeCertificateLoader.LoadFromPfxFile(
@@ -688,8 +688,8 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
     {
         return motivo switch
         {
-            MotivoCancelamentoNfse.ErroEmissao => NFSeNacionalSdk.Core.Enums.NFSeCancellationReasonCode.NfseIssuedWithErrors,
-            MotivoCancelamentoNfse.Duplicidade => NFSeNacionalSdk.Core.Enums.NFSeCancellationReasonCode.ServiceNotProvided,
+            MotivoCancelamentoNfse.ErroNaEmissao => NFSeNacionalSdk.Core.Enums.NFSeCancellationReasonCode.NfseIssuedWithErrors,
+            MotivoCancelamentoNfse.ServicoNaoPrestado => NFSeNacionalSdk.Core.Enums.NFSeCancellationReasonCode.ServiceNotProvided,
             _ => NFSeNacionalSdk.Core.Enums.NFSeCancellationReasonCode.Other
         };
     }
