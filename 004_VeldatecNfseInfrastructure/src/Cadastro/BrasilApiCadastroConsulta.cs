@@ -70,23 +70,23 @@ public sealed class BrasilApiCadastroConsulta : ICadastroDocumentoConsulta
             if (!string.Equals(json.DescricaoSituacaoCadastral, "ATIVA", StringComparison.OrdinalIgnoreCase))
                 aviso = $"Situação cadastral: {json.DescricaoSituacaoCadastral ?? "não informada"}.";
 
-            // Blank optional fields become null, while Bairro, Cidade and Uf become empty strings;
+            // Blank optional fields become null, while Bairro, Municipio and Uf become empty strings;
             // Numero defaults to S/N.
             var dto = new CadastroConsultaDto(
                 Documento: doc.Formatado(),
-                RazaoSocial: json.RazaoSocial.Trim(),
+                Nome: json.RazaoSocial.Trim(),
                 NomeFantasia: string.IsNullOrWhiteSpace(json.NomeFantasia) ? null : json.NomeFantasia.Trim(),
                 Email: string.IsNullOrWhiteSpace(json.Email) ? null : json.Email.Trim(),
                 Telefone: Telefone(json.DddTelefone1),
-                LogradouroEnderecoCompleto: string.IsNullOrWhiteSpace(endereco) ? "—" : endereco,
+                Logradouro: string.IsNullOrWhiteSpace(endereco) ? "—" : endereco,
                 Numero: string.IsNullOrWhiteSpace(json.Numero) ? "S/N" : json.Numero.Trim(),
                 Complemento: string.IsNullOrWhiteSpace(json.Complemento) ? null : json.Complemento.Trim(),
                 Bairro: json.Bairro?.Trim() ?? string.Empty,
-                Cidade: json.Municipio?.Trim() ?? string.Empty,
+                Municipio: json.Municipio?.Trim() ?? string.Empty,
                 Uf: json.Uf?.Trim() ?? string.Empty,
                 CodigoMunicipioIbge: ibge,
                 Cep: OnlyDigits(json.Cep),
-                AvisoCadastro: aviso);
+                Aviso: aviso);
 
             return Result.Ok(dto);
         }

@@ -44,10 +44,10 @@ public class MockNfseGateway : INfseGateway
             Sucesso: true,
             ChaveAcesso: chave,
             XmlNfse: xml,
-            XmlDps: "<DPS mock/>",
-            PdfDanfse: pdf,
-            Erro: null,
-            IsMock: true));
+            XmlDpsEnviado: "<DPS mock/>",
+            PdfBytes: pdf,
+            MensagemErro: null,
+            UsouMock: true));
     }
 
     public Task<NfsePdfResultado> BaixarDanfseAsync(string chaveAcesso, CancellationToken cancellationToken = default,
@@ -134,17 +134,15 @@ public class MockNfseGateway : INfseGateway
         };
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("BT /F1 10 Tf");
-        var y = 780;
+        // Td moves relative to the start of the current line, so the first line is placed once at
+        // (50, 780) and each later line steps 16 points down from the one before.
+        sb.AppendLine("50 780 Td");
         foreach (var linha in linhas)
         {
             // Escapes the backslash first, then parentheses, so PDF string literals stay balanced.
             // Reversing the order would double-escape the added backslashes.
             var safe = linha.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-            // Td is relative to the current point, so after the first line "50 y" plus the
-            // trailing "0 -16" accumulate. y still decreases by 16 per line. Both offsets are
-            // relative, which pushes later lines further down and to the right.
-            sb.AppendLine($"50 {y} Td ({safe}) Tj 0 -16 Td");
-            y -= 16;
+            sb.AppendLine($"({safe}) Tj 0 -16 Td");
         }
         sb.AppendLine("ET");
         var stream = sb.ToString();

@@ -82,9 +82,9 @@ public class NotaFiscalRepository : INotaFiscalRepository
         if (de.HasValue || ate.HasValue)
         {
             // inicio is 00:00 of de and fim is the last tick of ate, so a note issued at 23:59:59
-            // on the ate day is kept.
-            var inicio = (de ?? DateOnly.MinValue).ToDateTime(TimeOnly.MinValue);
-            var fim = (ate ?? DateOnly.MaxValue).ToDateTime(TimeOnly.MaxValue);
+            // on the ate day is kept. Both are UTC like the stored dates, which Npgsql requires.
+            var inicio = (de ?? DateOnly.MinValue).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc);
+            var fim = (ate ?? DateOnly.MaxValue).ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
             // && binds tighter than ||, so this reads (date in range) || (Competencia in range).
             q = q.Where(x => (x.EmitidaEm ?? x.CriadoEm) >= inicio
                           && (x.EmitidaEm ?? x.CriadoEm) <= fim
