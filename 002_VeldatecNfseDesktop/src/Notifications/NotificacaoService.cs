@@ -36,7 +36,7 @@ public sealed class NotificacaoService : ObservableObject
         {
             _logger.Log(
                 mensagem.Trim(),
-                origem: "UI.Erro");
+                contexto: "UI.Erro");
         }
 
         Mostrar(

@@ -41,7 +41,7 @@ public partial class AuditoriaViewModel : ObservableObject
     {
         var filtro = new FiltroAuditoriaRequest(
             Entidade: string.IsNullOrWhiteSpace(EntidadeFiltro?.Valor) ? null : EntidadeFiltro!.Valor,
-            UsuarioId: null,
+            EntidadeId: null,
             De: De,
             Ate: Ate,
             Limite: 300);

@@ -331,7 +331,7 @@ public partial class EmitirNotaViewModel : ObservableObject
                 valor,
                 aliquota,
                 NbsSelecionado?.Codigo,
-                SubstituirNotaId: _notaOriginalId,
+                NotaOriginalId: _notaOriginalId,
                 MotivoSubstituicao: MotivoSubstituicao?.Valor,
                 JustificativaSubstituicao: JustificativaSubstituicao,
                 PrestadorId: PrestadorSelecionado?.Id));

@@ -47,10 +47,10 @@ public partial class LicencaViewModel : ObservableObject
         PodeAtivar = status.PodeAtivar;
         SituacaoTexto = status.Situacao switch
         {
-            LicenseSituacao.Ativa => "Licença ativa",
+            LicenseSituacao.Valida => "Licença ativa",
             LicenseSituacao.Trial => "Avaliação de 15 dias",
-            LicenseSituacao.TrialExpirada => "Avaliação encerrada",
-            LicenseSituacao.Vencida => "Licença vencida",
+            LicenseSituacao.TrialExpirado => "Avaliação encerrada",
+            LicenseSituacao.Expirada => "Licença vencida",
             LicenseSituacao.Invalida => "Licença inválida",
             _ => "Sem licença",
         };

@@ -72,8 +72,8 @@ public partial class NotasViewModel : ObservableObject
         _toasts = toasts;
 
         var papel = currentUser.Papel;
-        // Only Admin and Emissor roles may issue; every other role gets false.
-        PodeEmitir = papel is PapelUsuario.Admin or PapelUsuario.Emissor;
+        // Only Admin and Operador roles may issue; every other role gets false.
+        PodeEmitir = papel is PapelUsuario.Admin or PapelUsuario.Operador;
 
         StatusFiltros =
         [
@@ -84,7 +84,7 @@ public partial class NotasViewModel : ObservableObject
 
         MotivosCancelamento = new[]
         {
-            new MotivoCancelamentoOpcao(MotivoCancelamentoNfse.ErroEmissao, "Erro na emissão"),
+            new MotivoCancelamentoOpcao(MotivoCancelamentoNfse.ErroNaEmissao, "Erro na emissão"),
             new MotivoCancelamentoOpcao(MotivoCancelamentoNfse.ServicoNaoPrestado, "Serviço não prestado"),
             new MotivoCancelamentoOpcao(MotivoCancelamentoNfse.Outros, "Outros"),
         };

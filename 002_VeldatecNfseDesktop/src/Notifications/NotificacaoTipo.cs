@@ -1,0 +1,7 @@
+namespace Veldatec.Nfse.Desktop.Notifications;
+
+public enum NotificacaoTipo
+{
+    Sucesso,
+    Erro
+}

@@ -1,0 +1,7 @@
+namespace Veldatec.Nfse.Desktop.Theming;
+
+public enum AppTheme
+{
+    Light,
+    Dark
+}

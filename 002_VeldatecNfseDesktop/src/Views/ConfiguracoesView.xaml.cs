@@ -1,0 +1,22 @@
+using System.Windows;
+using System.Windows.Controls;
+using Veldatec.Nfse.Desktop.ViewModels;
+
+namespace Veldatec.Nfse.Desktop.Views;
+
+public partial class ConfiguracoesView : UserControl
+{
+    public ConfiguracoesView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// PasswordBox.Password cannot be data-bound, so each change is copied to the view model here.
+    /// </summary>
+    private void SenhaCertificadoBox_OnPasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is ConfiguracoesViewModel vm)
+            vm.SenhaCertificado = ((PasswordBox)sender).Password;
+    }
+}

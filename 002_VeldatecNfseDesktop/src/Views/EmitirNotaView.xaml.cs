@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Veldatec.Nfse.Desktop.Views;
+
+public partial class EmitirNotaView : UserControl
+{
+    public EmitirNotaView()
+    {
+        // Only loads the XAML; this class adds no behaviour of its own.
+        InitializeComponent();
+    }
+}

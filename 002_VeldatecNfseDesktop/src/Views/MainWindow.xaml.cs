@@ -1,0 +1,83 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using Veldatec.Nfse.Application.Abstractions;
+using Veldatec.Nfse.Application.DTOs;
+using Veldatec.Nfse.Application.Services;
+using Veldatec.Nfse.Desktop.Notifications;
+using Veldatec.Nfse.Desktop.Theming;
+using Veldatec.Nfse.Desktop.ViewModels;
+
+namespace Veldatec.Nfse.Desktop.Views;
+
+/// <summary>
+/// Janela principal: menu lateral, a tela escolhida e os avisos. Cada tela recebe um ViewModel
+/// novo do container a cada abertura, então recarrega seus dados.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly AuthAppService _auth;
+    private readonly NotificacaoService _notificacoes;
+    private readonly NavegacaoDesktop _navegacao;
+
+    public MainWindow(
+        AuthAppService auth,
+        ICurrentUser usuario,
+        NotificacaoService notificacoes,
+        NavegacaoDesktop navegacao)
+    {
+        InitializeComponent();
+        _auth = auth;
+        _notificacoes = notificacoes;
+        _navegacao = navegacao;
+
+        UsuarioTexto.Text = usuario.Nome;
+        Notificacoes.ItemsSource = _notificacoes.Itens;
+
+        _navegacao.SubstituicaoSolicitada += OnSubstituicaoSolicitada;
+        // NavegacaoDesktop outlives this window, so a window closed by sign-out stops listening.
+        Closed += (_, _) => _navegacao.SubstituicaoSolicitada -= OnSubstituicaoSolicitada;
+
+        Mostrar("Emitir");
+    }
+
+    private void Menu_OnClick(object sender, RoutedEventArgs e)
+        => Mostrar((string)((Button)sender).Tag);
+
+    private void Mostrar(string tela) => Conteudo.Content = tela switch
+    {
+        "Emitir" => new EmitirNotaView { DataContext = App.Services.GetRequiredService<EmitirNotaViewModel>() },
+        "Notas" => new NotasView { DataContext = App.Services.GetRequiredService<NotasViewModel>() },
+        "Clientes" => new ClientesView { DataContext = App.Services.GetRequiredService<ClientesViewModel>() },
+        "Servicos" => new ServicosView { DataContext = App.Services.GetRequiredService<ServicosViewModel>() },
+        "Configuracoes" => new ConfiguracoesView { DataContext = App.Services.GetRequiredService<ConfiguracoesViewModel>() },
+        "Operadores" => new OperadoresView { DataContext = App.Services.GetRequiredService<OperadoresViewModel>() },
+        "Auditoria" => new AuditoriaView { DataContext = App.Services.GetRequiredService<AuditoriaViewModel>() },
+        _ => new SobreView { DataContext = App.Services.GetRequiredService<SobreViewModel>() },
+    };
+
+    // Pedido da tela de notas: abre a emissão já preparada para substituir a nota escolhida.
+    private async void OnSubstituicaoSolicitada(NotaFiscalDto nota)
+    {
+        var emissao = App.Services.GetRequiredService<EmitirNotaViewModel>();
+        Conteudo.Content = new EmitirNotaView { DataContext = emissao };
+        await emissao.PrepararSubstituicaoAsync(nota);
+    }
+
+    private void Sidebar_OnClick(object sender, RoutedEventArgs e)
+        => ThemeService.Current.SetSidebarExpanded(!ThemeService.Current.SidebarExpanded);
+
+    private void ToggleTheme_OnClick(object sender, RoutedEventArgs e)
+        => ThemeService.Current.Toggle();
+
+    private void FecharNotificacao_OnClick(object sender, RoutedEventArgs e)
+        => _notificacoes.Fechar((NotificacaoItem)((FrameworkElement)sender).DataContext);
+
+    // Sai da sessão e volta ao login; o login é mostrado antes do Close para o app não encerrar.
+    private void Sair_OnClick(object sender, RoutedEventArgs e)
+    {
+        _auth.Logout();
+        App.Services.GetRequiredService<LoginWindow>().Show();
+        Close();
+    }
+}
