@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Veldatec.Nfse.Domain.Entities;
+using Veldatec.Nfse.Domain.ValueObjects;
 
 namespace Veldatec.Nfse.Infrastructure.Persistence.Configurations;
 
@@ -28,17 +29,20 @@ public class PrestadorConfigConfiguration : IEntityTypeConfiguration<PrestadorCo
         builder.Property(x => x.CertificadoSubject).HasMaxLength(500);
         // Address columns are required here, so saving a provider whose Endereco has a null
         // Logradouro, Numero, Bairro, Municipio, Uf, IBGE code or Cep fails at the database.
-        builder.OwnsOne(x => x.Endereco, e =>
-        {
-            e.Property(p => p.Logradouro).HasColumnName("logradouro").HasMaxLength(200).IsRequired();
-            e.Property(p => p.Numero).HasColumnName("numero").HasMaxLength(20).IsRequired();
-            e.Property(p => p.Complemento).HasColumnName("complemento").HasMaxLength(80);
-            e.Property(p => p.Bairro).HasColumnName("bairro").HasMaxLength(120).IsRequired();
-            e.Property(p => p.Municipio).HasColumnName("municipio").HasMaxLength(120).IsRequired();
-            e.Property(p => p.Uf).HasColumnName("uf").HasMaxLength(2).IsRequired();
-            e.Property(p => p.CodigoMunicipioIbge).HasColumnName("codigo_municipio_ibge").HasMaxLength(7).IsRequired();
-            e.Property(p => p.Cep).HasColumnName("cep").HasMaxLength(8).IsRequired();
-        });
+        builder.OwnsOne(x => x.Endereco, ConfigurarEndereco);
+    }
+
+    /// <summary>Columns of an owned Endereco, shared by prestador_config and clientes.</summary>
+    internal static void ConfigurarEndereco<TDono>(OwnedNavigationBuilder<TDono, Endereco> e) where TDono : class
+    {
+        e.Property(p => p.Logradouro).HasColumnName("logradouro").HasMaxLength(200).IsRequired();
+        e.Property(p => p.Numero).HasColumnName("numero").HasMaxLength(20).IsRequired();
+        e.Property(p => p.Complemento).HasColumnName("complemento").HasMaxLength(80);
+        e.Property(p => p.Bairro).HasColumnName("bairro").HasMaxLength(120).IsRequired();
+        e.Property(p => p.Municipio).HasColumnName("municipio").HasMaxLength(120).IsRequired();
+        e.Property(p => p.Uf).HasColumnName("uf").HasMaxLength(2).IsRequired();
+        e.Property(p => p.CodigoMunicipioIbge).HasColumnName("codigo_municipio_ibge").HasMaxLength(7).IsRequired();
+        e.Property(p => p.Cep).HasColumnName("cep").HasMaxLength(8).IsRequired();
     }
 }
 
@@ -106,17 +110,7 @@ public class ClienteConfiguration : IEntityTypeConfiguration<Cliente>
         // One row per CPF/CNPJ: a deleted customer stays in the table, so saving the same
         // document again reactivates it instead of adding a second row.
         builder.HasIndex(x => x.Documento).IsUnique();
-        builder.OwnsOne(x => x.Endereco, e =>
-        {
-            e.Property(p => p.Logradouro).HasColumnName("logradouro").HasMaxLength(200).IsRequired();
-            e.Property(p => p.Numero).HasColumnName("numero").HasMaxLength(20).IsRequired();
-            e.Property(p => p.Complemento).HasColumnName("complemento").HasMaxLength(80);
-            e.Property(p => p.Bairro).HasColumnName("bairro").HasMaxLength(120).IsRequired();
-            e.Property(p => p.Municipio).HasColumnName("municipio").HasMaxLength(120).IsRequired();
-            e.Property(p => p.Uf).HasColumnName("uf").HasMaxLength(2).IsRequired();
-            e.Property(p => p.CodigoMunicipioIbge).HasColumnName("codigo_municipio_ibge").HasMaxLength(7).IsRequired();
-            e.Property(p => p.Cep).HasColumnName("cep").HasMaxLength(8).IsRequired();
-        });
+        builder.OwnsOne(x => x.Endereco, PrestadorConfigConfiguration.ConfigurarEndereco);
     }
 }
 
