@@ -160,7 +160,8 @@ public class MockNfseGateway : INfseGateway
         pdf.AppendLine("5 0 obj<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>endobj");
         // The xref table is empty and startxref points to 0, so readers must rebuild the offsets
         // themselves.
-        pdf.AppendLine("xref 0 6 trailer<< /Size 6 /Root 1 0 R >> startxref 0 %%EOF");
+        pdf.AppendLine("xref 0 6");
+        pdf.AppendLine("trailer<< /Size 6 /Root 1 0 R >> startxref 0 %%EOF");
         return System.Text.Encoding.ASCII.GetBytes(pdf.ToString());
     }
 }

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Veldatec.Nfse.Application.Abstractions;
 using Veldatec.Nfse.Application.DTOs;
@@ -122,15 +121,13 @@ public class AuthLicencaTests
         Assert.Equal("Somente o administrador pode ativar a licença.", licenca.Ativar(new AtivarLicenseRequest(ChaveDeOutroEmissor())).Erro);
     }
 
-    /// <summary>A well-formed Business key, signed by a throwaway RSA key of the test.</summary>
+    /// <summary>A well-formed Business key whose signature part is random bytes of a 2048-bit signature's length.</summary>
     private static string ChaveDeOutroEmissor()
     {
-        using var rsa = RSA.Create(2048);
         var hoje = DateOnly.FromDateTime(DateTime.Today);
         var payload = new LicensePayload(1, "Cliente", Cadastros.CnpjTomador, hoje, hoje.AddYears(1), "x1", LicensePlano.Business, 5, 0);
         var dados = JsonSerializer.SerializeToUtf8Bytes(payload);
-        var assinatura = rsa.SignData(dados, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return $"{Base64Url(dados)}.{Base64Url(assinatura)}";
+        return $"{Base64Url(dados)}.{Base64Url(RandomNumberGenerator.GetBytes(256))}";
     }
 
     private static string Base64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');

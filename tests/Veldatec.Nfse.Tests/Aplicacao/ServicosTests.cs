@@ -51,7 +51,7 @@ public class ServicosTests
         await servicos.SalvarAsync(Servico("010101", "Análise (exemplo)"));
 
         var primeira = (await servicos.ImportarListaNacionalAsync()).Valor!;
-        Assert.Equal((8, 1, 9), (primeira.Incluidos, primeira.Atualizados, primeira.TotalFonte));
+        Assert.Equal((10, 1, 11), (primeira.Incluidos, primeira.Atualizados, primeira.TotalFonte));
         var segunda = (await servicos.ImportarListaNacionalAsync()).Valor!;
         Assert.Equal((0, 0), (segunda.Incluidos, segunda.Atualizados));
 
