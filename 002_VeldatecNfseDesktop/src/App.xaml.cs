@@ -14,8 +14,8 @@ namespace Veldatec.Nfse.Desktop;
 
 /// <summary>
 /// Composes the container from appsettings.json, prepares the database and opens the login.
-/// Windows and view models are resolved from the root provider, so their services live as long as
-/// the program.
+/// Windows are resolved from the root provider; MainWindow gives each screen's view model a scope of
+/// its own.
 /// </summary>
 public partial class App : System.Windows.Application
 {

@@ -12,7 +12,7 @@ namespace Veldatec.Nfse.Desktop.Views;
 
 /// <summary>
 /// Janela principal: menu lateral, a tela escolhida e os avisos. Cada tela recebe um ViewModel
-/// novo do container a cada abertura, então recarrega seus dados.
+/// novo, de um escopo próprio do container, a cada abertura, então recarrega seus dados.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -46,20 +46,26 @@ public partial class MainWindow : Window
 
     private void Mostrar(string tela) => Conteudo.Content = tela switch
     {
-        "Emitir" => new EmitirNotaView { DataContext = App.Services.GetRequiredService<EmitirNotaViewModel>() },
-        "Notas" => new NotasView { DataContext = App.Services.GetRequiredService<NotasViewModel>() },
-        "Clientes" => new ClientesView { DataContext = App.Services.GetRequiredService<ClientesViewModel>() },
-        "Servicos" => new ServicosView { DataContext = App.Services.GetRequiredService<ServicosViewModel>() },
-        "Configuracoes" => new ConfiguracoesView { DataContext = App.Services.GetRequiredService<ConfiguracoesViewModel>() },
-        "Operadores" => new OperadoresView { DataContext = App.Services.GetRequiredService<OperadoresViewModel>() },
-        "Auditoria" => new AuditoriaView { DataContext = App.Services.GetRequiredService<AuditoriaViewModel>() },
-        _ => new SobreView { DataContext = App.Services.GetRequiredService<SobreViewModel>() },
+        "Emitir" => new EmitirNotaView { DataContext = NovaTela<EmitirNotaViewModel>() },
+        "Notas" => new NotasView { DataContext = NovaTela<NotasViewModel>() },
+        "Clientes" => new ClientesView { DataContext = NovaTela<ClientesViewModel>() },
+        "Servicos" => new ServicosView { DataContext = NovaTela<ServicosViewModel>() },
+        "Configuracoes" => new ConfiguracoesView { DataContext = NovaTela<ConfiguracoesViewModel>() },
+        "Operadores" => new OperadoresView { DataContext = NovaTela<OperadoresViewModel>() },
+        "Auditoria" => new AuditoriaView { DataContext = NovaTela<AuditoriaViewModel>() },
+        _ => new SobreView { DataContext = NovaTela<SobreViewModel>() },
     };
+
+    // Each screen gets its own scope, so its DbContext and repositories are not shared with other
+    // screens. The scope is not disposed, since a command may still be running (an emission must
+    // save the gateway's answer); it goes with the screen.
+    private static T NovaTela<T>() where T : notnull
+        => App.Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
     // Pedido da tela de notas: abre a emissão já preparada para substituir a nota escolhida.
     private async void OnSubstituicaoSolicitada(NotaFiscalDto nota)
     {
-        var emissao = App.Services.GetRequiredService<EmitirNotaViewModel>();
+        var emissao = NovaTela<EmitirNotaViewModel>();
         Conteudo.Content = new EmitirNotaView { DataContext = emissao };
         await emissao.PrepararSubstituicaoAsync(nota);
     }
