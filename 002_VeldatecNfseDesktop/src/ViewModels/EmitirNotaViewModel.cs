@@ -116,6 +116,8 @@ public partial class EmitirNotaViewModel : ObservableObject
     /// </summary>
     private readonly Task _inicializacao;
     private Guid? _notaOriginalId;
+    /// <summary>Set while the service list is rebuilt, so restoring the choice does not apply its defaults.</summary>
+    private bool _recarregandoServicos;
 
     public EmitirNotaViewModel(
         ClienteAppService clientes,
@@ -157,12 +159,9 @@ public partial class EmitirNotaViewModel : ObservableObject
 
         // Setting ServicoSelecionado fires OnServicoSelecionadoChanged, which overwrites the code,
         // description and rate with the service defaults. That is why the original's values are
-        // assigned again after this block.
-        if (servico is not null)
-        {
-            ServicoSelecionado = servico;
-        }
-        else
+        // assigned again after this block. A service not listed leaves none chosen.
+        ServicoSelecionado = servico;
+        if (servico is null)
         {
             CodigoServico = original.CodigoServico;
             AtualizarNbs(original.CodigoServico, preferido: null, doServico: null);
@@ -265,7 +264,7 @@ public partial class EmitirNotaViewModel : ObservableObject
         }
 
         AvisoOk(resultado.Valor.Mensagem);
-        await BuscarServicosAsync();
+        await BuscarServicosInternoAsync(selecionarPrimeiro: false);
     }
 
     [RelayCommand]
@@ -436,23 +435,25 @@ public partial class EmitirNotaViewModel : ObservableObject
 
     private async Task BuscarServicosInternoAsync(bool selecionarPrimeiro)
     {
+        // The list is rebuilt with new instances, and clearing it makes the combo box drop the
+        // selection, so the chosen service is found again by Id, keeping the fields as they are.
+        var idAtual = ServicoSelecionado?.Id;
         var resultado = await _servicos.ListarAsync(FiltroServico, apenasAtivos: true, apenasFavoritos: ApenasFavoritos);
 
+        _recarregandoServicos = true;
         Servicos.Clear();
 
-        if (resultado.Valor is null)
-        {
-            return;
-        }
-
-        foreach (var servico in resultado.Valor)
+        foreach (var servico in resultado.Valor ?? [])
         {
             Servicos.Add(servico);
         }
 
-        // Auto-selection only happens when nothing is selected, because selecting a service
-        // overwrites fields the user may have edited.
-        if (selecionarPrimeiro && ServicoSelecionado is null && Servicos.Count > 0)
+        ServicoSelecionado = Servicos.FirstOrDefault(s => s.Id == idAtual);
+        _recarregandoServicos = false;
+
+        // Auto-selection only happens when nothing was selected, and never in a substitution,
+        // because selecting a service overwrites fields the user may have edited.
+        if (selecionarPrimeiro && idAtual is null && !Substituindo && Servicos.Count > 0)
         {
             ServicoSelecionado = Servicos[0];
         }
@@ -463,7 +464,7 @@ public partial class EmitirNotaViewModel : ObservableObject
     /// </summary>
     partial void OnServicoSelecionadoChanged(ServicoDto? value)
     {
-        if (value is null)
+        if (value is null || _recarregandoServicos)
         {
             return;
         }
