@@ -19,7 +19,11 @@ public partial class ClientesViewModel : ObservableObject
     [ObservableProperty] private bool _editando;
     [ObservableProperty] private string? _mensagem;
 
-    [ObservableProperty] private Guid? _id;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Existente))] private Guid? _id;
+
+    /// <summary>"Ativo" is shown only for an existing record: creating always makes an active one.</summary>
+    public bool Existente => Id is not null;
+
     [ObservableProperty] private string _documento = string.Empty;
     [ObservableProperty] private string _nome = string.Empty;
     [ObservableProperty] private string? _nomeFantasia;
@@ -89,14 +93,14 @@ public partial class ClientesViewModel : ObservableObject
         InscricaoMunicipal = null;
         Email = null;
         Telefone = null;
-        Logradouro = null;
-        Numero = null;
+        Logradouro = string.Empty;
+        Numero = string.Empty;
         Complemento = null;
-        Bairro = null;
-        Municipio = null;
-        Uf = null;
-        CodigoMunicipioIbge = null;
-        Cep = null;
+        Bairro = string.Empty;
+        Municipio = string.Empty;
+        Uf = string.Empty;
+        CodigoMunicipioIbge = string.Empty;
+        Cep = string.Empty;
         Ativo = true;
         Mensagem = "Informe o CPF/CNPJ e os dados do tomador. Para CNPJ, use a consulta para preencher.";
     }

@@ -20,7 +20,11 @@ public partial class OperadoresViewModel : ObservableObject
     [ObservableProperty] private bool _editando;
     [ObservableProperty] private string? _mensagem;
 
-    [ObservableProperty] private Guid? _id;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Existente))] private Guid? _id;
+
+    /// <summary>"Ativo" is shown only for an existing record: creating always makes an active one.</summary>
+    public bool Existente => Id is not null;
+
     [ObservableProperty] private string _nome = string.Empty;
     [ObservableProperty] private string _login = string.Empty;
     [ObservableProperty] private PapelUsuario _papel = PapelUsuario.Operador;

@@ -24,7 +24,11 @@ public partial class ServicosViewModel : ObservableObject
     [ObservableProperty] private bool _editando;
     [ObservableProperty] private string? _mensagem;
 
-    [ObservableProperty] private Guid? _id;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Existente))] private Guid? _id;
+
+    /// <summary>"Ativo" is shown only for an existing record: creating always makes an active one.</summary>
+    public bool Existente => Id is not null;
+
     [ObservableProperty] private string _codigo = string.Empty;
     [ObservableProperty] private string _codigoNbs = string.Empty;
     [ObservableProperty] private string _descricao = string.Empty;
