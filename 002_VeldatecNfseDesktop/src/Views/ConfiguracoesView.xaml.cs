@@ -9,6 +9,16 @@ public partial class ConfiguracoesView : UserControl
     public ConfiguracoesView()
     {
         InitializeComponent();
+        // The view model clears the password after an import attempt and on "Novo"; the box follows.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.NewValue is ConfiguracoesViewModel vm)
+                vm.PropertyChanged += (_, a) =>
+                {
+                    if (a.PropertyName == nameof(vm.SenhaCertificado) && vm.SenhaCertificado.Length == 0)
+                        SenhaCertificadoBox.Clear();
+                };
+        };
     }
 
     /// <summary>
