@@ -14,8 +14,8 @@ namespace Veldatec.Nfse.Desktop;
 
 /// <summary>
 /// Composes the container from appsettings.json, prepares the database and opens the login.
-/// Windows are resolved from the root provider; MainWindow gives each screen's view model a scope of
-/// its own.
+/// Each opening of the login window gets a scope of its own, which it hands on to the password change;
+/// MainWindow gives each screen's view model a scope of its own.
 /// </summary>
 public partial class App : System.Windows.Application
 {
@@ -52,7 +52,7 @@ public partial class App : System.Windows.Application
 
         await DatabaseInitializer.InicializarAsync(Services);
         ThemeService.Current.Initialize();
-        Services.GetRequiredService<LoginWindow>().Show();
+        Services.CreateScope().ServiceProvider.GetRequiredService<LoginWindow>().Show();
         _ = AtualizadorDesktop.AplicarSeDisponivelAsync();
     }
 }

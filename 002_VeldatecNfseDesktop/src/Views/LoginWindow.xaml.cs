@@ -13,11 +13,15 @@ namespace Veldatec.Nfse.Desktop.Views;
 public partial class LoginWindow : Window
 {
     private readonly LoginViewModel _viewModel;
+    private readonly IServiceProvider _services;
 
-    public LoginWindow(LoginViewModel viewModel)
+    // Resolved from a scope of its own at each opening (services is that scope's provider); the
+    // scope goes with the window and is not disposed under a running command.
+    public LoginWindow(LoginViewModel viewModel, IServiceProvider services)
     {
         InitializeComponent();
         _viewModel = viewModel;
+        _services = services;
         DataContext = _viewModel;
 
         _viewModel.LoginSucceeded += OnLoginSucceeded;
@@ -36,7 +40,8 @@ public partial class LoginWindow : Window
     {
         if (usuario.DeveAlterarSenha)
         {
-            var troca = App.Services.GetRequiredService<AlterarSenhaWindow>();
+            // From the login's own scope, so the change reads the user as this sign-in did.
+            var troca = _services.GetRequiredService<AlterarSenhaWindow>();
             troca.Owner = this;
             if (troca.ShowDialog() != true)
             {

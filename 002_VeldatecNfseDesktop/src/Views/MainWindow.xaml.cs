@@ -79,11 +79,12 @@ public partial class MainWindow : Window
     private void FecharNotificacao_OnClick(object sender, RoutedEventArgs e)
         => _notificacoes.Fechar((NotificacaoItem)((FrameworkElement)sender).DataContext);
 
-    // Sai da sessão e volta ao login; o login é mostrado antes do Close para o app não encerrar.
+    // Sai da sessão e volta ao login, num escopo novo; o login é mostrado antes do Close para o app
+    // não encerrar.
     private void Sair_OnClick(object sender, RoutedEventArgs e)
     {
         _auth.Logout();
-        App.Services.GetRequiredService<LoginWindow>().Show();
+        App.Services.CreateScope().ServiceProvider.GetRequiredService<LoginWindow>().Show();
         Close();
     }
 }
