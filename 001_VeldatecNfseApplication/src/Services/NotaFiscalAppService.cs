@@ -305,15 +305,15 @@ public class NotaFiscalAppService
         if (nota is null)
             return Result.Fail<string>("Nota não encontrada.");
 
+        var acesso = await _acesso.GarantirAcessoAsync(nota.PrestadorId, ct);
+        if (!acesso.Sucesso)
+            return Result.Fail<string>(acesso.Erro!);
+
         if (!string.IsNullOrWhiteSpace(nota.CaminhoPdf) && File.Exists(nota.CaminhoPdf))
             return Result.Ok(nota.CaminhoPdf);
 
         if (string.IsNullOrWhiteSpace(nota.ChaveAcesso))
             return Result.Fail<string>("Nota sem chave de acesso.");
-
-        var acesso = await _acesso.GarantirAcessoAsync(nota.PrestadorId, ct);
-        if (!acesso.Sucesso)
-            return Result.Fail<string>(acesso.Erro!);
 
         var prestador = await _prestadorRepo.ObterPorIdAsync(nota.PrestadorId, ct);
         if (prestador is null)

@@ -123,13 +123,14 @@ public class NotasTests
         using var _ = app;
         var gama = await Cadastros.CriarPrestadorAsync(app, Cadastros.CnpjPrestador2, "Gama Ltda");
         await notas.EmitirAsync(Cadastros.Nota(cliente.Id, alfa.Id));
-        await notas.EmitirAsync(Cadastros.Nota(cliente.Id, gama.Id));
+        var notaGama = (await notas.EmitirAsync(Cadastros.Nota(cliente.Id, gama.Id))).Valor!;
         await Cadastros.GravarUsuarioAsync(app, "ana", "Senha@1", PapelUsuario.Operador, alfa.Id);
         await Cadastros.EntrarAsync(app, "ana", "Senha@1");
 
         Assert.Equal("Sem permissão para este prestador.", (await notas.EmitirAsync(Cadastros.Nota(cliente.Id, gama.Id))).Erro);
         Assert.Equal("Sem permissão para este prestador.",
             (await notas.ListarPaginadoAsync(new FiltroNotasRequest(null, null, null, null, gama.Id), new PaginacaoRequest())).Erro);
+        Assert.Equal("Sem permissão para este prestador.", (await notas.BaixarPdfAsync(notaGama.Id)).Erro);
         Assert.Equal(alfa.Id, (await notas.ListarAsync(new FiltroNotasRequest(null, null, null, null))).Valor!.Single().PrestadorId);
         Assert.True((await notas.EmitirAsync(Cadastros.Nota(cliente.Id, Guid.Empty))).Sucesso);
     }
