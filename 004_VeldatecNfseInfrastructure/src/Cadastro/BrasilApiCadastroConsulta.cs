@@ -90,11 +90,12 @@ public sealed class BrasilApiCadastroConsulta : ICadastroDocumentoConsulta
 
             return Result.Ok(dto);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
-        catch (HttpRequestException)
+        // A cancellation the caller did not ask for is the client's timeout.
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
             return Result.Fail<CadastroConsultaDto>("Falha de rede ao consultar o CNPJ.");
         }

@@ -66,9 +66,8 @@ internal static class DpsSubstituicaoXml
             ?? throw new InvalidOperationException("O certificado A1 não expõe chave RSA para assinar a DPS substituta.");
 
         var signedXml = new DpsSignedXml(document) { SigningKey = key };
-        // Canonicalization with comments is used for both SignedInfo and the reference, so
-        // comments inside infDPS count toward the digest.
-        signedXml.SignedInfo.CanonicalizationMethod = "http://www.w3.org/2001/10/xml-exc-c14n#WithComments";
+        // The standard C14N the DPS schema requires is used for both SignedInfo and the reference.
+        signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
         signedXml.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
 
         var reference = new Reference
@@ -79,7 +78,7 @@ internal static class DpsSubstituicaoXml
         // The enveloped transform leaves the signature itself out of the digest of the element it
         // lives in.
         reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-        reference.AddTransform(new XmlDsigExcC14NWithCommentsTransform());
+        reference.AddTransform(new XmlDsigC14NTransform());
         signedXml.AddReference(reference);
 
         var keyInfo = new KeyInfo();

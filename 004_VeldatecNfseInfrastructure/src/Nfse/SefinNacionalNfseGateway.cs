@@ -695,13 +695,15 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
     }
 
     /// <summary>
-    /// Example: "17.01" has 4 digits and becomes "001701" after left padding, while "17.01.07"
+    /// Example: "17.01" has 4 digits and is read as its first split, "170101", while "17.01.07"
     /// gives "170107". Anything beyond 6 digits is cut off, and a null input gives "000000".
     /// </summary>
     private static string NormalizarCodigoTributacao(string codigo)
     {
         // Aceita "17.01" (uso interno) ou "170107" (formato Sefin)
         var digitos = new string((codigo ?? string.Empty).Where(char.IsDigit).ToArray());
+        if (digitos.Length == 4)
+            digitos += "01";
         if (digitos.Length >= 6)
             return digitos[..6];
         return digitos.PadLeft(6, '0');

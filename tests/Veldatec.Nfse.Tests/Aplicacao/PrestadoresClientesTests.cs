@@ -102,6 +102,11 @@ public class PrestadoresClientesTests
         handler.Status = HttpStatusCode.NotFound;
         Assert.Equal("CNPJ não encontrado na base da Receita.", (await consulta.ConsultarAsync(Cadastros.CnpjTomador)).Erro);
 
+        // An answer slower than the client's timeout is a failed lookup, not an exception.
+        handler.Atraso = TimeSpan.FromSeconds(10);
+        var lenta = new BrasilApiCadastroConsulta(new HttpClient(handler) { BaseAddress = new Uri("https://brasilapi.com.br/"), Timeout = TimeSpan.FromMilliseconds(50) });
+        Assert.Equal("Falha de rede ao consultar o CNPJ.", (await lenta.ConsultarAsync(Cadastros.CnpjTomador)).Erro);
+
         var chamadas = handler.Chamadas;
         Assert.StartsWith("A consulta automática vale só para CNPJ.", (await consulta.ConsultarAsync(Cadastros.CpfTomador)).Erro);
         Assert.Equal(chamadas, handler.Chamadas);
@@ -120,12 +125,14 @@ public class PrestadoresClientesTests
         public HttpStatusCode Status { get; set; } = status;
         public int Chamadas { get; private set; }
         public Uri? Ultima { get; private set; }
+        public TimeSpan Atraso { get; set; }
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Chamadas++;
             Ultima = request.RequestUri;
-            return Task.FromResult(new HttpResponseMessage(Status) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
+            await Task.Delay(Atraso, cancellationToken);
+            return new HttpResponseMessage(Status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
         }
     }
 }

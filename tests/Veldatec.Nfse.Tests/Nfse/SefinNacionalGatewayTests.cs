@@ -44,6 +44,7 @@ public class SefinNacionalGatewayTests
         Assert.StartsWith("E404:", (await sefin.ConsultarXmlNfseAsync(new string('1', 50), prestadorId: prestador.Id)).Erro);
         var aliquota = await sefin.ConsultarAliquotaAsync("3550308", "01.01", nota.Competencia, prestadorId: prestador.Id);
         Assert.Equal((false, "sefin-parametros"), (aliquota.Sucesso, aliquota.Fonte));
+        Assert.Contains("serviço 010101 ", aliquota.Mensagem);
 
         var pedido = new NfseCancelamentoRequest(nota.ChaveAcesso!, prestador.Cnpj, MotivoCancelamentoNfse.ServicoNaoPrestado,
             "Serviço não foi prestado", AmbienteNfse.Homologacao, false, prestador.Id);
