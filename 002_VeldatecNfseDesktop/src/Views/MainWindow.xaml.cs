@@ -84,7 +84,7 @@ public partial class MainWindow : Window
     private void Sair_OnClick(object sender, RoutedEventArgs e)
     {
         _auth.Logout();
-        App.Services.CreateScope().ServiceProvider.GetRequiredService<LoginWindow>().Show();
+        NovaTela<LoginWindow>().Show();
         Close();
     }
 }
