@@ -230,7 +230,7 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
     /// </summary>
     private static EmitDpsRequest MontarEmitDpsRequest(NfseEmissaoRequest request)
     {
-        var dps = new EmitDpsRequest
+        return new EmitDpsRequest
         {
             Series = request.SerieDps,
             Number = request.NumeroDps.ToString(),
@@ -291,8 +291,6 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
                     : null
             }
         };
-
-        return dps;
     }
 
 
@@ -477,14 +475,14 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
 
     private async Task<NFSeClient> CriarClienteAsync(AmbienteNfse ambiente, Guid? prestadorId, CancellationToken ct)
     {
-        var p = await ObterPrestadorAsync(prestadorId, ct)
+        var prestador = await ObterPrestadorAsync(prestadorId, ct)
                 ?? throw new InvalidOperationException("Prestador não configurado.");
 
-        if (string.IsNullOrWhiteSpace(p.CaminhoCertificado) || !File.Exists(p.CaminhoCertificado))
+        if (string.IsNullOrWhiteSpace(prestador.CaminhoCertificado) || !File.Exists(prestador.CaminhoCertificado))
             throw new InvalidOperationException("Certificado A1 não configurado. Importe o .pfx em Configurações.");
 
         // Only a null password throws here; an empty one reaches the loader.
-        var senha = _certificados.DesprotegerSenha(p.SenhaCertificadoProtegida)
+        var senha = _certificados.DesprotegerSenha(prestador.SenhaCertificadoProtegida)
                     ?? throw new InvalidOperationException("Senha do certificado indisponível. Reimporte o .pfx.");
 
         // Any environment other than production maps to the restricted-production (test)
@@ -495,7 +493,7 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
         var storageFlags = X509KeyStorageFlags.UserKeySet
                          | X509KeyStorageFlags.Exportable
                          | X509KeyStorageFlags.PersistKeySet;
-        var cert = NFSeCertificateLoader.LoadFromPfxFile(p.CaminhoCertificado, senha, storageFlags);
+        var cert = NFSeCertificateLoader.LoadFromPfxFile(prestador.CaminhoCertificado, senha, storageFlags);
 
         var options = new NFSeSdkOptions
         {
@@ -503,7 +501,7 @@ public sealed class SefinNacionalNfseGateway : INfseGateway
             ClientCertificate = cert,
             CertificateFile = new NFSeCertificateFileOptions
             {
-                Path = p.CaminhoCertificado,
+                Path = prestador.CaminhoCertificado,
                 Password = senha,
                 StorageFlags = storageFlags
             }
