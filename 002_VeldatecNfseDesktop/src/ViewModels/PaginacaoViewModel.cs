@@ -85,7 +85,7 @@ public partial class PaginacaoViewModel : ObservableObject
     /// The defaults start at page 1 of 1 until the first Aplicar.
     /// </summary>
     [ObservableProperty] private int _pagina = 1;
-    [ObservableProperty] private int _tamanho = 12;
+    [ObservableProperty] private int _tamanho = Paginacao.TamanhoPadrao;
     [ObservableProperty] private int _total;
     [ObservableProperty] private int _totalPaginas = 1;
     [ObservableProperty] private string _rotulo = string.Empty;
