@@ -139,7 +139,7 @@ public partial class ConfiguracoesViewModel : ObservableObject
         PossuiNotasEmitidas = false;
         // Generated setters notify only when a value differs, so this call refreshes the read-only
         // flag even when Id and PossuiNotasEmitidas were already null and false.
-        NotificarProximoNumeroDpsEditavel();
+        NotificarProximoNumeroDpsSomenteLeitura();
         Mensagem = "Preencha os dados do prestador. Cada um tem certificado e sequência DPS próprios.";
     }
 
@@ -342,15 +342,15 @@ public partial class ConfiguracoesViewModel : ObservableObject
         UsarGatewayMock = dto.UsarGatewayMock;
         Ativo = dto.Ativo;
         PossuiNotasEmitidas = dto.PossuiNotasEmitidas;
-        NotificarProximoNumeroDpsEditavel();
+        NotificarProximoNumeroDpsSomenteLeitura();
     }
 
-    private void NotificarProximoNumeroDpsEditavel()
+    private void NotificarProximoNumeroDpsSomenteLeitura()
         => OnPropertyChanged(nameof(ProximoNumeroDpsSomenteLeitura));
 
-    partial void OnIdChanged(Guid? value) => NotificarProximoNumeroDpsEditavel();
+    partial void OnIdChanged(Guid? value) => NotificarProximoNumeroDpsSomenteLeitura();
 
-    partial void OnPossuiNotasEmitidasChanged(bool value) => NotificarProximoNumeroDpsEditavel();
+    partial void OnPossuiNotasEmitidasChanged(bool value) => NotificarProximoNumeroDpsSomenteLeitura();
 
     private void AtualizarLicenca()
     {
